@@ -38,7 +38,7 @@ public sealed class PlasmaPowerSafetySupervisor : IDisposable
     private readonly IEventAggregator? _eventBus;
     private readonly ILogService _logger;
     private Timer? _pollTimer;
-    private IDisposable? _runtimeSubscription;
+    private IDisposable? _topologySubscription;
     private IDisposable? _alarmSubscription;
     private bool _isStarted;
     // 轮询重入守卫：上一轮裁决尚未返回时跳过本轮，避免并发裁决。
@@ -76,7 +76,7 @@ public sealed class PlasmaPowerSafetySupervisor : IDisposable
         }
 
         // 设备树重建后旧部件会失联；强制关输出，等后续轮询收敛到新树中的电源部件。
-        _runtimeSubscription = _eventBus?.GetEvent<PubSubEvent<EqpTopologyRebuiltEvent>>()
+        _topologySubscription = _eventBus?.GetEvent<PubSubEvent<EqpTopologyRebuiltEvent>>()
             .Subscribe(_ => ForceAllOff());
 
         // 报警订阅：Critical 报警即时切断输出，不必等下一轮轮询。
@@ -108,8 +108,8 @@ public sealed class PlasmaPowerSafetySupervisor : IDisposable
 
             // Cleared first so that ticks and alarm callbacks already in flight return early.
             _isStarted = false;
-            _runtimeSubscription?.Dispose();
-            _runtimeSubscription = null;
+            _topologySubscription?.Dispose();
+            _topologySubscription = null;
             _alarmSubscription?.Dispose();
             _alarmSubscription = null;
             // Change halts further callbacks. A tick already running may still complete.
