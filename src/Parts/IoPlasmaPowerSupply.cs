@@ -197,8 +197,8 @@ public sealed class IoPlasmaPowerSupply : PartBase, IPlasmaPowerSupplyIo
                 // Converts watts to the analog output's full scale linearly. For example, 500 W
                 // with maxPowerWatts 1000 and aoFullScale 10 gives 5.0. The value written is
                 // computed from the requested target, not from the clamped setpoint.
-                var out10V = MaxPowerWatts <= 0 ? 0 : target.Watts / MaxPowerWatts * AoFullScale;
-                if (!PowerSet.Set(out10V))
+                var aoValue = MaxPowerWatts <= 0 ? 0 : target.Watts / MaxPowerWatts * AoFullScale;
+                if (!PowerSet.Set(aoValue))
                     return ValueTask.FromResult(EqpCommandResult.Faulted(Path, "PowerWriteFailed", "功率输出写入失败。"));
 
                 // The setpoint is recorded only after the hardware write succeeds, so the reported
