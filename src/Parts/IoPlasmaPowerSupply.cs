@@ -133,7 +133,7 @@ public sealed class IoPlasmaPowerSupply : PartBase, IPlasmaPowerSupplyIo
     /// Scale and offset are read from Params on every access, so a parameter change takes effect on
     /// the next read. A zero scale is replaced by 1.
     /// </summary>
-    public double ForwardPowerWatts => ReadScaled(ForwardPower!, Param("forwardPowerScale", 1, zeroTo: 1), Param("forwardPowerOffset", 0, zeroTo: double.NaN));
+    public double ForwardPowerWatts => ReadScaled(ForwardPower, Param("forwardPowerScale", 1, zeroTo: 1), Param("forwardPowerOffset", 0, zeroTo: double.NaN));
     public double ReflectedPowerWatts => ReadScaled(ReflectedPower, Param("reflectedPowerScale", 1, zeroTo: 1), Param("reflectedPowerOffset", 0, zeroTo: double.NaN));
     public double VoltageVolts => ReadScaled(Voltage, Param("voltageScale", 1, zeroTo: 1), Param("voltageOffset", 0, zeroTo: double.NaN));
     public double CurrentAmps => ReadScaled(Current, Param("currentScale", 1, zeroTo: 1), Param("currentOffset", 0, zeroTo: double.NaN));
